@@ -1,0 +1,6 @@
+namespace Lanvitra.Talnelor.Client {
+    public class Resource : global::_Microsoft.Android.Resource.Designer.ResourceConstant {
+        public Resource() {
+        }
+    }
+}
