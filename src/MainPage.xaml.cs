@@ -14,6 +14,11 @@ public partial class MainPage : ContentPage
     /// handlers apply to the whole portal.
     /// </summary>
     private readonly WebView _webView;
+    /// <summary>
+    /// The portal's address, from the PORTAL_URL setting; its host and subdomains stay in the app.
+    /// </summary>
+    private static readonly string PortalUrl = (Environment.GetEnvironmentVariable("PORTAL_URL") ?? "https://portal.example").TrimEnd('/');
+    private static readonly string PortalHost = new Uri(PortalUrl).Host;
     private readonly RefreshView _refreshView;
     private readonly ContentView _splashView;
     /// <summary>
@@ -53,7 +58,7 @@ public partial class MainPage : ContentPage
         // WebView
         _webView = new WebView
         {
-            Source = "https://portal.example",
+            Source = PortalUrl,
             IsVisible = false
         };
 
@@ -127,12 +132,12 @@ public partial class MainPage : ContentPage
 
             // چک دامنه‌های مجاز
             bool isAllowed =
-                uri.Host.Equals("portal.example", StringComparison.OrdinalIgnoreCase) ||
-                uri.Host.EndsWith(".portal.example", StringComparison.OrdinalIgnoreCase) ||
+                uri.Host.Equals(PortalHost, StringComparison.OrdinalIgnoreCase) ||
+                uri.Host.EndsWith("." + PortalHost, StringComparison.OrdinalIgnoreCase) ||
                 uri.Host.Equals("zarinpal.com", StringComparison.OrdinalIgnoreCase) ||
                 uri.Host.EndsWith(".zarinpal.com", StringComparison.OrdinalIgnoreCase); // درگاه پرداخت معتبر
 
-            // Suffix checks on ".portal.example" accept any subdomain but not a host that merely
+            // Suffix checks on "." + PortalHost accept any subdomain but not a host that merely
             // ends with the same letters.
             if (isAllowed)
                 return;
@@ -368,7 +373,7 @@ public partial class MainPage : ContentPage
         string? latest;
         try
         {
-            latest = await CustomFetchAsync("https://portal.example/client/androidversion");
+            latest = await CustomFetchAsync($"{PortalUrl}/client/androidversion");
         }
         catch (System.Exception)
         {
@@ -394,7 +399,7 @@ public partial class MainPage : ContentPage
             {
                 try
                 {
-                    string? downloadUrl = await CustomFetchAsync("https://portal.example/client/androidurl");
+                    string? downloadUrl = await CustomFetchAsync($"{PortalUrl}/client/androidurl");
 
                     if (downloadUrl != null)
                     {
