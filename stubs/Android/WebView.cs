@@ -46,7 +46,7 @@ public class PhoneWebViewHandler() : WebViewHandler(
     /// <summary>What the screen shows of the page: its address, then its links numbered, with their targets.</summary>
     public string Describe() => document is null ? $"page: {url} (not available)" : string.Join("\n", Links
         .Select((link, i) => $"  [{i + 1}] {link.TextContent.Trim()} -> {link.Href}{(link.HasAttribute("target") ? " target=" + link.Target : "")}")
-        .Prepend($"page: {url}"));
+        .Prepend($"page: {document.Url}"));
 
     async void Go(string to, WebNavigationEvent how)
     {
