@@ -4,7 +4,6 @@
 using System.Reflection;
 using Android;
 using Android.App;
-using Android.Content;
 using Android.Content.PM;
 using Android.OS;
 using Android.Runtime;
