@@ -39,7 +39,8 @@ public class PhoneWebViewHandler() : WebViewHandler(
     /// </summary>
     public void Tap(int n)
     {
-        if (n >= 1 && n <= Links.Length && Links[n - 1] is var link)
+        var links = Links;
+        if (n >= 1 && n <= links.Length && links[n - 1] is var link)
             Go(string.IsNullOrEmpty(link.Href) ? link.GetAttribute("href")! : link.Href, WebNavigationEvent.NewPage);
     }
 
