@@ -21,7 +21,7 @@ public static class Phone
     /// </summary>
     public static Task<string> Ask(string text, params string?[] buttons)
     {
-        var answer = new TaskCompletionSource<string>();
+        var answer = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         dialogs.Enqueue((text.ReplaceLineEndings(" "), buttons.OfType<string>().ToArray(), answer));
         if (dialogs.Count == 1)
             ShowDialog();
