@@ -144,8 +144,16 @@ namespace Android.Content
 
         public object? GetSystemService(string name) => name == NotificationService ? NotificationManager.Instance : null;
 
-        /// <summary>The phone opens the screen that the intent names.</summary>
-        public void StartActivity(Intent intent) => Phone.Show($"screen: {intent.Action ?? intent.Component} {intent.Data}");
+        /// <summary>
+        /// The phone opens the screen that the intent names over the app: there the user may allow the
+        /// app's notifications, and back restarts the app's activity.
+        /// </summary>
+        public async void StartActivity(Intent intent)
+        {
+            while (await Phone.Ask($"screen: {intent.Action ?? intent.Component} {intent.Data}", "allow notifications", "back") != "back")
+                Phone.Granted.Add(Android.Manifest.Permission.PostNotifications);
+            Microsoft.Maui.ApplicationModel.Platform.CurrentActivity?.OnRestart();
+        }
 
         public Permission CheckSelfPermission(string permission) =>
             Phone.Granted.Contains(permission) ? Permission.Granted : Permission.Denied;
@@ -239,6 +247,10 @@ namespace Android.App
         }
 
         public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults)
+        {
+        }
+
+        public virtual void OnRestart()
         {
         }
 

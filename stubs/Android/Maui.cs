@@ -84,6 +84,9 @@ namespace Microsoft.Maui
                 Finish();
         }
 
+        /// <summary>Back from another app's screen: the window resumes, as MAUI's OnRestart does.</summary>
+        public override void OnRestart() => ((IWindow)Page.Window).Resumed();
+
         static void Attach(IElement element, IElementHandler handler, IMauiContext context)
         {
             handler.SetMauiContext(context);
