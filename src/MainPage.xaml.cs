@@ -158,6 +158,10 @@ public partial class MainPage : ContentPage
     {
         try
         {
+            // A load that Navigating cancelled (its host goes to the browser) is no failure.
+            if (e.Result == WebNavigationResult.Cancel)
+                return;
+
             // Any failed load, including the first, asks to retry or exit; the splash stays
             // visible meanwhile.
             if (e.Result != WebNavigationResult.Success)
@@ -303,7 +307,13 @@ public partial class MainPage : ContentPage
 
         if (goToSettings)
         {
+            // The window resumes when the user comes back from the settings screen.
+            var returned = new TaskCompletionSource();
+            EventHandler onResumed = (_, _) => returned.TrySetResult();
+            Window.Resumed += onResumed;
             await OpenAppSettingsAsync();
+            await returned.Task;
+            Window.Resumed -= onResumed;
         }
 
         // پس از بازگشت از تنظیمات، دوباره وضعیت چک شود
