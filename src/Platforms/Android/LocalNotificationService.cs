@@ -45,7 +45,7 @@ namespace Lanvitra.Talnelor.Client.Platforms.Android
         /// </summary>
         public static void RequestNotificationPermission()
         {
-            if ((int)Build.VERSION.SdkInt >= 33)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
             {
                 if (Platform.CurrentActivity?.CheckSelfPermission(global::Android.Manifest.Permission.PostNotifications) != Permission.Granted)
                 {
