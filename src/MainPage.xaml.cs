@@ -335,7 +335,7 @@ public partial class MainPage : ContentPage
         // "{\"Tickets\":2}" becomes {"Tickets":2}.
         json = json.Trim('"').Replace("\\\"", "\"");
 
-        NotificationsJsonData? data = System.Text.Json.JsonSerializer.Deserialize<NotificationsJsonData>(json);
+        NotificationsJsonData? data = JsonSerializer.Deserialize<NotificationsJsonData>(json);
 
         if (data == null)
             return;
@@ -348,7 +348,7 @@ public partial class MainPage : ContentPage
             data.Notifications > _previousNotifications ||
             data.Tickets > _previousTickets)
         {
-            var notifMessages = new System.Collections.Generic.List<string>();
+            var notifMessages = new List<string>();
 
             if (data.Notifications != 0)
                 notifMessages.Add($"{data.Notifications} پیام از کاربران دارید");
