@@ -365,8 +365,7 @@ public partial class MainPage : ContentPage
             service.ShowNotification("ثروتمندی", body);
         }
 
-        // Counts are stored even when disabled is skipped? No: disabled data returns above, so the
-        // baseline freezes while IsEnable is false.
+        // Disabled data returned above, so the baseline freezes while IsEnable is false.
         _previousAnnouncements = data.Announcements;
         _previousNotifications = data.Notifications;
         _previousTickets = data.Tickets;
